@@ -61,7 +61,7 @@ namespace Mono.WebKit
                     retour = new Reponses(typeof(IElement), navigateur).GetTransparentProxy();
                 else if (appel.MethodName == "get_OuterHTML")
                     retour = navigateur.texte;
-                // Mono recharge la page chaque fois qu'une boîte modale désactive la fenêtre.
+                // Mono appelle Reload chaque fois qu'une boîte modale désactive la fenêtre : rien à faire.
                 else if (appel.MethodName != "Reload")
                     return new ReturnMessage(new NotSupportedException(appel.MethodName), appel);
                 return new ReturnMessage(retour, null, 0, appel.LogicalCallContext, appel);
