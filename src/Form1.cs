@@ -174,7 +174,15 @@ namespace Navigateur
             Uri myUri;
             if (txtAddress.Text == "")
                 return;
-            myUri = new Uri(txtAddress.Text);
+            try //Gestion des exceptions Exception
+            {
+                myUri = new Uri(txtAddress.Text);
+            }
+            catch (UriFormatException ex)
+            {
+                MessageBox.Show(ex.Message);
+                return;
+            }
             // Download stays disabled until DocumentCompleted, so DocumentText is read from a
             // finished page.
             btDownload.Enabled = false;

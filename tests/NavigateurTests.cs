@@ -164,7 +164,14 @@ namespace Navigateur.Tests
                 fenetre = Attendre("Form1");
                 // Un champ vide ne fait rien : sinon l'exception ouvrirait une boîte devant la fenêtre.
                 Cliquer(Go);
+                // Une adresse sans schéma montre l'erreur et laisse la fenêtre ouverte.
                 Cliquer(Url);
+                Commande("xdotool", "type", "www.exemple.fr");
+                Cliquer(Go);
+                Attendre("OK");
+                Commande("xdotool", "key", "Return");
+                Cliquer(Url);
+                Commande("xdotool", "key", "ctrl+a");
                 Commande("xdotool", "type", adresse + "ancienne");
                 Cliquer(Go);
                 Cliquer(Url);
