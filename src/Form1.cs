@@ -283,24 +283,34 @@ namespace Navigateur
             if (result == DialogResult.OK)
             {
                 strFichierAStocker = sFD1.FileName;
-                using (fsText = new FileStream(strFichierAStocker, FileMode.Create))
+                try //Gestion des exceptions Exception
                 {
-                    // The buffer holds one byte per character, so its length equals the string
-                    // length.
-                    barText = new byte[fichierSauve.Length];
+                    // A buffer size of 1 means no buffer, so a full disk fails in Write below and not
+                    // later in Close.
+                    fsText = new FileStream(strFichierAStocker, FileMode.Create, FileAccess.ReadWrite, FileShare.Read, 1);
+                }
+                catch (Exception ex)
+                {
+                    exception = ex;
+                    MessageBox.Show(exception.Message);
+                    return;
+                }
+                using (fsText)
+                {
+                    // The source is written in UTF-8, so every character is kept. For example 'é'
+                    // (U+00E9) is written as 0xC3 0xA9 and '€' (U+20AC) as 0xE2 0x82 0xAC.
+                    barText = System.Text.Encoding.UTF8.GetBytes(fichierSauve);
                     try
                     {
-                        // Each UTF-16 character is cast to a single byte, which keeps only its low
-                        // 8 bits. For example 'é' (U+00E9) is written as 0xE9, but '€' (U+20AC) is
-                        // written as 0xAC.
-                        for (int i = 0; i < fichierSauve.Length; i++)
-                            barText[i] = (byte)fichierSauve[i];
-                        fsText.Write(barText, 0, fichierSauve.Length);
+                        fsText.Write(barText, 0, barText.Length);
                     }
                     catch (Exception ex)
                     {
                         exception = ex;
                         MessageBox.Show(exception.Message);
+                        // The page was not saved: StockeSource.ini is left as it is and the form
+                        // stays open.
+                        return;
                     }
                     finally
                     {
@@ -327,7 +337,7 @@ namespace Navigateur
                         }
                     }
                     // This must be set before Close, because otherwise FormClosing would overwrite
-                    // the saved path with "Annulation". It is set even if either write above
+                    // the saved path with "Annulation". It is set even if writing StockeSource.ini
                     // failed.
                     FichierCreated = true;
                     this.Close();

@@ -184,7 +184,7 @@ namespace Navigateur.Tests
         {
             string page = Path.Combine(dossier, "page.html");
             string fichier = Path.Combine(dossier, "grille.txt");
-            File.WriteAllText(page, "<p>é</p>");
+            File.WriteAllText(page, "<p>é €</p>");
             Lancer("[" + new Uri(page).AbsoluteUri + "]\n");
             fenetre = Attendre("Form1");
             Cliquer(Liste);
@@ -203,7 +203,7 @@ namespace Navigateur.Tests
             Commande("xdotool", "type", fichier);
             Commande("xdotool", "key", "Return");
             AttendreLaFin();
-            Assert.Equal(Encoding.Latin1.GetBytes("<p>é</p>"), File.ReadAllBytes(fichier));
+            Assert.Equal(Encoding.UTF8.GetBytes("<p>é €</p>"), File.ReadAllBytes(fichier));
             Assert.Equal(fichier + "\n", File.ReadAllText(StockeSource));
         }
 
