@@ -198,7 +198,6 @@ namespace Navigateur
             string ligneFichierIni;
             StreamReader readerFichierIni = null;
             ligneFichierIni = null;
-            Exception e1 = null;
             racine = Application.StartupPath; // récupère le repertoire de la racine du programme
             if (racine.Substring(racine.Length - 1) != @"\")
                 racine = racine + @"\";
@@ -227,10 +226,9 @@ namespace Navigateur
                     }
                 }
             }
-            catch (Exception Ex)
+            catch (Exception ex)
             {
-                e1 = Ex;
-                MessageBox.Show(e1.Message);
+                MessageBox.Show(ex.Message);
             }
             finally
             {
@@ -266,11 +264,9 @@ namespace Navigateur
             FileStream fsText;
             StreamWriter writerFichierIni;
             String strFichierIni;
-            Exception exception;
             fsText = null;
             writerFichierIni = null;
             barText = null;
-            exception = null;
             racine = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
             if (racine.Substring(racine.Length - 1) != @"\")
                 racine = racine + @"\";
@@ -291,8 +287,7 @@ namespace Navigateur
                 }
                 catch (Exception ex)
                 {
-                    exception = ex;
-                    MessageBox.Show(exception.Message);
+                    MessageBox.Show(ex.Message);
                     return;
                 }
                 using (fsText)
@@ -306,8 +301,7 @@ namespace Navigateur
                     }
                     catch (Exception ex)
                     {
-                        exception = ex;
-                        MessageBox.Show(exception.Message);
+                        MessageBox.Show(ex.Message);
                         // The page was not saved: StockeSource.ini is left as it is and the form
                         // stays open.
                         return;
@@ -326,8 +320,7 @@ namespace Navigateur
                     }
                     catch (Exception ex)
                     {
-                        exception = ex;
-                        MessageBox.Show(exception.Message);
+                        MessageBox.Show(ex.Message);
                     }
                     finally
                     {
@@ -358,7 +351,6 @@ namespace Navigateur
             string racine;
             String strFichierIni;
             StreamWriter writerFichierIni;
-            Exception exception;
             String stFichier;
             racine = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
             if (racine.Substring(racine.Length - 1) != @"\")
@@ -366,7 +358,6 @@ namespace Navigateur
             strFichierIni = racine + "StockeSource.ini";
             stFichier = "Annulation";
             writerFichierIni = null;
-            exception = null;
             try //Gestion des exceptions Exception
             {
                 writerFichierIni = new StreamWriter(strFichierIni);
@@ -374,8 +365,7 @@ namespace Navigateur
             }
             catch (Exception ex)
             {
-                exception = ex;
-                MessageBox.Show(exception.Message);
+                MessageBox.Show(ex.Message);
             }
             finally
             {
@@ -392,10 +382,8 @@ namespace Navigateur
             string racine;
             String strFichierIni;
             StreamWriter writerFichierIni;
-            Exception exception;
             String stFichier;
             writerFichierIni = null;
-            exception = null;
             // Closing the window any other way still leaves a cancellation marker for the calling
             // program.
             if (!FichierCreated)
@@ -412,8 +400,7 @@ namespace Navigateur
                 }
                 catch (Exception ex)
                 {
-                    exception = ex;
-                    MessageBox.Show(exception.Message);
+                    MessageBox.Show(ex.Message);
                 }
                 finally
                 {
