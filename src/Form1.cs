@@ -271,7 +271,7 @@ namespace Navigateur
             if (racine.Substring(racine.Length - 1) != @"\")
                 racine = racine + @"\";
             strFichierIni = racine + "StockeSource.ini";
-            fichierSauve = webBrowser1.DocumentText.ToString();
+            fichierSauve = webBrowser1.DocumentText;
             sFD1.DefaultExt = ".txt";
             sFD1.Filter = "Fichiers texte|*.txt";
             // If the dialog is cancelled, nothing is written and the form stays open.
